@@ -215,7 +215,7 @@ namespace PrineVik {
 			SetAutoStartRegistryValue(backupValue);
 		}
 
-		private static string GetAutoStartRegistryValue() {
+		internal static string GetAutoStartRegistryValue() {
 			RegistryKey runKey = null;
 			string autostartRegistryValue = string.Empty;
 			try {
@@ -278,11 +278,11 @@ namespace PrineVik {
 		private static string mainModuleFileName;
 		public static string GetMainModuleFileName() {
 			// The path is cached after the first success. A failure leaves it null, so the next
-			// call tries again.
+			// call tries again. The program's own file, not the process's main module: under Mono
+			// that is the runtime binary.
 			if(string.IsNullOrEmpty(mainModuleFileName)) {
 				try {
-					ProcessModule callingModule = Process.GetCurrentProcess().MainModule;
-					mainModuleFileName = callingModule.FileName;
+					mainModuleFileName = typeof(PrineVikUtils).Assembly.Location;
 				}
 				catch(Exception e) {
 				}

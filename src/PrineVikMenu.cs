@@ -468,7 +468,7 @@ namespace PrineVik
         {
             // Checked has already been toggled by CheckOnClick. Checked sends minimize-in-tray,
             // unchecked sends minimize-to-taskbar.
-            TormeraAppNotifier.Instance.NotifyChangeMinimizeBehavior(minimizeBehaviorMenuItem.Checked ? MinimizeBehavior.MinimizeBehavior_MinimizeInTray : MinimizeBehavior.MinimizeBehavior_MinimizeToTaskbar);
+            TormeraAppNotifier.Instance.NotifyChangeMinimizeBehavior(minimizeBehaviorMenuItem.Checked ? MinimizeBehavior.MinimizeBehavior_MinimizeInTray : MinimizeBehavior.MinimizeBehavior_MinimizeInTaskBar);
         }
 
         /// <summary>
@@ -563,6 +563,7 @@ namespace PrineVik
                 minimizeBehaviorMenuItem.Enabled = dataModel.MinimizeBehaviorAvailable;
                 minimizeMenuItem.Enabled = dataModel.MinimizeAvailable;
                 closeTormeraMenuItem.Enabled = dataModel.CloseAvailable;
+                minimizeBehaviorMenuItem.Checked = (dataModel.TormeraMinimizeBehavior == MinimizeBehavior.MinimizeBehavior_MinimizeInTray);
 
                 // Buy now and update items get caption, tooltip and visibility together, so a
                 // shown item never keeps stale text.
@@ -670,9 +671,9 @@ namespace PrineVik
         /// <param name="e">event arguments</param>
         private void TormeraAppState_TormeraRunningStateChanged(object sender, EventArgs e)
         {
-            // Closed, starting up and shutting down all count as not able to take player commands.
-            // In any of these states every player item is switched off in the model.
-            if (TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_Closed ||
+            // Not running, starting up and shutting down all count as not able to take player
+            // commands. In any of these states every player item is switched off in the model.
+            if (TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_NotRunning ||
                 TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_InStartup ||
                 TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_InShutdown)
             {

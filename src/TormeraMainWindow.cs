@@ -98,9 +98,9 @@ namespace PrineVik
         /// <param name="e">event arguments</param>
         private void TormeraRunningStateChanged(object sender, EventArgs e)
         {
-            // Only the closed state clears the cache. Startup and shutdown keep the handle known
-            // so far.
-            if (TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_Closed)
+            // Only the not-running state, set when Tormera's process exits, clears the cache.
+            // Startup and shutdown keep the handle known so far.
+            if (TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_NotRunning)
             {
                 this.InvalidateHandle();
             }
