@@ -92,6 +92,7 @@ namespace TormeraStandIn
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
+            Report("WM_TORMERA_STOP_ALL_AVAILABLE", 0);
             Report("WM_TORMERA_RUNNING_STATE", InShutdown);
             base.OnFormClosing(e);
         }
