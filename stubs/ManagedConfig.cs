@@ -111,11 +111,7 @@ namespace ManagedConfig
         /// </summary>
         public void ResetToDefaults()
         {
-            Dictionary<string, string> values = ConfigFile.Read();
-            foreach (string key in values.Keys.Where(k => k.StartsWith("VisibleTab.")).ToList())
-            {
-                ConfigFile.Set(key, null);
-            }
+            ConfigFile.Write(ConfigFile.Read().Where(v => !v.Key.StartsWith("VisibleTab.")).ToDictionary(v => v.Key, v => v.Value));
         }
     }
 
