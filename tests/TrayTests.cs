@@ -35,13 +35,19 @@ namespace PrineVik.Tests
         [Fact]
         public void SecondStartOfTheSameMajorExitsAtOnce()
         {
-            var start = new ProcessStartInfo(Path.Combine(Bin, "PrineVik"), "\"" + ExePath + "\"") { UseShellExecute = false };
+            var start = new ProcessStartInfo(Path.Combine(Bin, "PrineVik"), "\"" + ExePath + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process first = Process.Start(start))
             {
                 try
                 {
-                    Until(() => PrineVikUtils.IsOtherInstanceRunning());
-                    using (Process second = Process.Start(start))
+                    // Past its own instance check once its window is created. (Asking Mono for the
+                    // name of a child of this process can catch it before its exec, and Mono keeps
+                    // that name.)
+                    bool created = false;
+                    first.OutputDataReceived += (sender, e) => created |= e.Data != null && e.Data.Contains("WM_PRINEVIK_READY");
+                    first.BeginOutputReadLine();
+                    Until(() => created);
+                    using (Process second = Process.Start(new ProcessStartInfo(start.FileName, start.Arguments) { UseShellExecute = false }))
                     {
                         Assert.True(second.WaitForExit(15000));
                         Assert.Equal(0, second.ExitCode);

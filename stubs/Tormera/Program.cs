@@ -21,15 +21,37 @@ namespace TormeraStandIn
         {
             // The tray finds Tormera by process name, and Mono names a process after its runtime
             // binary (and a child after what it was started as): start again under the runtime
-            // link named Tormera that the build leaves here, and leave.
+            // link named Tormera that the build leaves here, and leave. The new process waits for
+            // this one to end, so that the tray never takes this one for Tormera.
             string runtime = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tormera");
             if (File.Exists(runtime) && Process.GetCurrentProcess().MainModule.FileName != runtime)
             {
                 string arguments = "\"" + Assembly.GetEntryAssembly().Location + "\" " + string.Join(" ", args);
-                Process.Start(new ProcessStartInfo(runtime, arguments) { UseShellExecute = false });
+                var start = new ProcessStartInfo(runtime, arguments) { UseShellExecute = false };
+                start.EnvironmentVariables["TORMERA_LAUNCHER"] = Process.GetCurrentProcess().Id.ToString();
+                Process.Start(start);
                 return;
             }
+            // Mono's WaitForExit does not wait for a process that is not its child: /proc tells
+            // (an ended process that is not yet reaped has an empty command line).
+            string launcher = Environment.GetEnvironmentVariable("TORMERA_LAUNCHER");
+            while (launcher != null && IsRunning(launcher))
+            {
+                Thread.Sleep(20);
+            }
             Application.Run(new PlayerWindow());
+        }
+
+        private static bool IsRunning(string pid)
+        {
+            try
+            {
+                return File.ReadAllText("/proc/" + pid + "/cmdline").Length > 0;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
         }
     }
 
@@ -48,6 +70,8 @@ namespace TormeraStandIn
             "WM_PLAYER_COMMAND", "WM_STOP_ALL", "WM_CHANGE_MINIMIZE_BEHAVIOR", "WM_MINIMIZE_TORMERA",
             "WM_SHUTDOWN_TORMERA"
         };
+
+        private static readonly string TrayTitle = "PrineVikForm" + FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).FileMajorPart;
 
         private readonly Dictionary<uint, string> names = new Dictionary<uint, string>();
         private readonly ListBox log = new ListBox { Dock = DockStyle.Fill };
@@ -161,12 +185,11 @@ namespace TormeraStandIn
         private void Report(string name, int value)
         {
             IntPtr tray = IntPtr.Zero;
-            string title = "PrineVikForm" + FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).FileMajorPart;
             User32.EnumWindows((IntPtr hWnd, ref IntPtr found) =>
             {
                 var text = new System.Text.StringBuilder(User32.GetWindowTextLength(hWnd) + 1);
                 User32.GetWindowText(hWnd, text, text.Capacity);
-                found = text.ToString() == title ? hWnd : IntPtr.Zero;
+                found = text.ToString() == TrayTitle ? hWnd : IntPtr.Zero;
                 return found == IntPtr.Zero;
             }, ref tray);
             if (tray == IntPtr.Zero)
