@@ -171,15 +171,15 @@ namespace PrineVik {
 					int thisVersionMajor = 0;
 					//check if registry version is same as curr version
 					try {
-						fileMajor = FileVersionInfo.GetVersionInfo(autostartRegistryValue).FileMajorPart;
 						thisVersionMajor = GetProcessMajorVersion(Process.GetCurrentProcess().Id);
+						fileMajor = FileVersionInfo.GetVersionInfo(autostartRegistryValue).FileMajorPart;
 					}
 					catch(Exception e) {
 					}
 
 					// The Run value is replaced only when this build's major is newer than the
-					// file it points to. If reading that file fails, both majors stay 0 and the
-					// value is left alone.
+					// file it points to. If reading that file fails, its major stays 0 and the
+					// value is replaced.
 					if(thisVersionMajor > fileMajor) {
 						AddAutoStartRegistryValue();
 					}
@@ -450,13 +450,16 @@ namespace PrineVik {
 			Logger.Instance().PrineVikLog(LogLevels.logDEBUG, "Stopping backgound thread...");
 			// The stop event is set and pending requests are aborted before Join, so Join does not
 			// wait for a poll still talking to the server. This is reached from both WM_DESTROY
-			// and FormClosing. A second call joins a thread that has already ended.
+			// and FormClosing. A second call joins a thread that has already ended. Messages are
+			// handled while waiting, so an Invoke of the thread onto this UI thread can finish.
 			stopEvent.Set();
 
 			DialogAPI.Instance.AbortAllRequests();
 
 			if (backgroundThread != null) {
-				backgroundThread.Join();
+				while (!backgroundThread.Join(100)) {
+					Application.DoEvents();
+				}
 			}
 		}
 
@@ -760,7 +763,7 @@ namespace PrineVik {
                     }
                 }
                 else {
-                    PlayerStateChangeEvent = new EventHandler(value.Invoke);
+                    PlayerStateChangeEvent = value;
                 }
             }
             remove {

@@ -587,9 +587,15 @@ namespace PrineVik
                     {
                         // Each previous server item is removed and its Click handler detached
                         // before the list is cleared. Otherwise a removed item would keep a
-                        // reference to this handler.
+                        // reference to this handler. The item and a bold font made for it are
+                        // released.
                         thisMenu.Items.Remove(menuItem);
                         menuItem.Click -= this.ServerMenuItem_Click;
+                        if (menuItem.Font.Bold)
+                        {
+                            menuItem.Font.Dispose();
+                        }
+                        menuItem.Dispose();
                     }
 
                     listServerMenuItems.Clear();

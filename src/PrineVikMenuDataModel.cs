@@ -272,8 +272,7 @@ namespace PrineVik
         }
 
         /// <summary>
-        /// Same add and remove pattern as the network status event: null check first, then a lock
-        /// on the current delegate.
+        /// Null check first, then a lock on the current delegate.
         /// </summary>
         private event EventHandler DataModelChangedEvent;
         public event EventHandler DataModelChanged
@@ -282,7 +281,7 @@ namespace PrineVik
             {
                 if (DataModelChangedEvent == null)
                 {
-                    DataModelChangedEvent = value.Invoke;
+                    DataModelChangedEvent = value;
                 }
                 else
                 {

@@ -13,21 +13,20 @@ namespace PrineVik
         /// Backing delegate for NetworkStatusChanged; stays null until the first handler is added.
         /// </summary>
         static private event EventHandler<NetworkStatusChangedEventArgs> NetworkStatusChangedEvent;
+        private static readonly object networkStatusChangedLock = new object();
         public static event EventHandler<NetworkStatusChangedEventArgs> NetworkStatusChanged
         {
             add
             {
-                // The first handler replaces the null delegate, because lock cannot take a null
-                // object.
-                if (NetworkStatusChangedEvent == null)
+                // One fixed lock object, so the null check and the change are one step for
+                // concurrent adds and removes.
+                lock (networkStatusChangedLock)
                 {
-                    NetworkStatusChangedEvent = value.Invoke;
-                }
-                else
-                {
-                    // The lock is on the current delegate instance, and += replaces that instance,
-                    // so two adds can lock different objects.
-                    lock (NetworkStatusChangedEvent)
+                    if (NetworkStatusChangedEvent == null)
+                    {
+                        NetworkStatusChangedEvent = value;
+                    }
+                    else
                     {
                         NetworkStatusChangedEvent += value;
                     }
@@ -35,9 +34,9 @@ namespace PrineVik
             }
             remove
             {
-                if (NetworkStatusChangedEvent != null)
+                lock (networkStatusChangedLock)
                 {
-                    lock (NetworkStatusChangedEvent)
+                    if (NetworkStatusChangedEvent != null)
                     {
                         NetworkStatusChangedEvent -= value;
                     }
@@ -100,9 +99,11 @@ namespace PrineVik
         /// </summary>
         private static void raiseNetworkStatusChangedEvent()
         {
-            if (NetworkStatusChangedEvent != null)
+            // Read once: a last handler removed on another thread cannot empty it after the check.
+            EventHandler<NetworkStatusChangedEventArgs> networkStatusChanged = NetworkStatusChangedEvent;
+            if (networkStatusChanged != null)
             {
-                NetworkStatusChangedEvent(null, new NetworkStatusChangedEventArgs(IsNetworkAvailable()));
+                networkStatusChanged(null, new NetworkStatusChangedEventArgs(IsNetworkAvailable()));
             }
         }
     }

@@ -1,11 +1,12 @@
 namespace PrineVik
 {
     using System;
+    using System.Runtime.InteropServices;
     using BelsaTra.Utils;
 
     /// <summary>
     /// Handles the commands Tormera sends to the tray's window, in the form TormeraAppNotifier sends
-    /// its own: the registered message id in dwData, the value in cbData.
+    /// its own: the registered message id in dwData, the value as an int that lpData points to.
     /// </summary>
     public class TormeraAppCommandDispatcher
     {
@@ -49,18 +50,19 @@ namespace PrineVik
         public bool DispatchCommand(uint dwData, int cbData, IntPtr lpData)
         {
             PrineVikMenuDataModel dataModel = PrineVikMenuDataModel.Instance;
+            int value = lpData == IntPtr.Zero || cbData < sizeof(int) ? 0 : Marshal.ReadInt32(lpData);
             if (dwData == WM_TORMERA_RUNNING_STATE)
             {
                 // NotRunning is set only when Tormera's process exits.
-                if (cbData < (int)TormeraAppState.AppState.AppState_InStartup || cbData > (int)TormeraAppState.AppState.AppState_InShutdown)
+                if (value < (int)TormeraAppState.AppState.AppState_InStartup || value > (int)TormeraAppState.AppState.AppState_InShutdown)
                 {
                     return false;
                 }
-                TormeraAppState.Instance.TormeraRunningState = (TormeraAppState.AppState)cbData;
+                TormeraAppState.Instance.TormeraRunningState = (TormeraAppState.AppState)value;
             }
             else if (dwData == WM_TORMERA_PLAYER_STATE)
             {
-                PlayerStateFlags flags = (PlayerStateFlags)cbData;
+                PlayerStateFlags flags = (PlayerStateFlags)value;
                 dataModel.PlayerState.PlayEnabled = flags.HasFlag(PlayerStateFlags.Play);
                 dataModel.PlayerState.StopEnabled = flags.HasFlag(PlayerStateFlags.Stop);
                 dataModel.PlayerState.PauseEnabled = flags.HasFlag(PlayerStateFlags.Pause);
@@ -70,11 +72,11 @@ namespace PrineVik
             }
             else if (dwData == WM_TORMERA_STOP_ALL_AVAILABLE)
             {
-                dataModel.StopAllAvailable = cbData != 0;
+                dataModel.StopAllAvailable = value != 0;
             }
             else if (dwData == WM_TORMERA_MINIMIZE_BEHAVIOR)
             {
-                dataModel.TormeraMinimizeBehavior = (MinimizeBehavior)cbData;
+                dataModel.TormeraMinimizeBehavior = (MinimizeBehavior)value;
             }
             else if (dwData == WM_TORMERA_ACCOUNT_CHANGED)
             {
@@ -89,7 +91,7 @@ namespace PrineVik
                 return false;
             }
 
-            Logger.Instance().PrineVikLog(LogLevels.LOG_LEVEL_DEBUG, "Command from Tormera handled: " + dwData + " " + cbData);
+            Logger.Instance().PrineVikLog(LogLevels.LOG_LEVEL_DEBUG, "Command from Tormera handled: " + dwData + " " + value);
             return true;
         }
     }

@@ -98,18 +98,19 @@ namespace PrineVik
         }
 
         /// <summary>
-        /// The command value is carried in cbData while lpData stays null, so no payload memory is
-        /// attached.
+        /// The command value is carried as an int that lpData points to, and cbData is its size.
         /// </summary>
         public IntPtr NotifyPlayerCommand(PlayerCommand playerCommand)
         {
             Win32Structures.COPYDATASTRUCT s;
             s.dwData = (IntPtr)WM_PLAYER_COMMAND;
-            s.cbData = (int)playerCommand;
-            s.lpData = IntPtr.Zero;
+            s.cbData = sizeof(int);
+            s.lpData = IntPtrAlloc((int)playerCommand);
             Logger.Instance().PrineVikLog(LogLevels.LOG_LEVEL_DEBUG,
                                                  "Sending WM_PLAYER_COMMAND message to Tormera: " + playerCommand);
-            return SendMessage(s);
+            IntPtr result = SendMessage(s);
+            IntPtrFree(s.lpData);
+            return result;
         }
 
         public IntPtr NotifyStopAll()
@@ -124,18 +125,20 @@ namespace PrineVik
         }
 
         /// <summary>
-        /// As with player commands, the enum value travels in cbData: 0 means taskbar, 1 means
-        /// tray.
+        /// As with player commands, the enum value travels as an int that lpData points to: 0
+        /// means taskbar, 1 means tray.
         /// </summary>
         public IntPtr NotifyChangeMinimizeBehavior(MinimizeBehavior minimizeBehavior)
         {
             Win32Structures.COPYDATASTRUCT s;
             s.dwData = (IntPtr)WM_CHANGE_MINIMIZE_BEHAVIOR;
-            s.cbData = (int)minimizeBehavior;
-            s.lpData = IntPtr.Zero;
+            s.cbData = sizeof(int);
+            s.lpData = IntPtrAlloc((int)minimizeBehavior);
             Logger.Instance().PrineVikLog(LogLevels.LOG_LEVEL_DEBUG,
                                                  "Sending WM_CHANGE_MINIMIZE_BEHAVIOR message to Tormera");
-            return SendMessage(s);
+            IntPtr result = SendMessage(s);
+            IntPtrFree(s.lpData);
+            return result;
         }
 
         public IntPtr NotifyMinimizeTormera()

@@ -98,7 +98,7 @@ namespace PrineVik
             {
                 if (TormeraRunningStateChangedEvent == null)
                 {
-                    TormeraRunningStateChangedEvent = value.Invoke;
+                    TormeraRunningStateChangedEvent = value;
                 }
                 else
                 {

@@ -144,7 +144,12 @@ namespace BelsaTra.Utils
                     if (msg == Win32Structures.WM_COPYDATA)
                     {
                         var data = (Win32Structures.COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(Win32Structures.COPYDATASTRUCT));
-                        byte[] bytes = new byte[data.lpData == IntPtr.Zero ? 0 : data.cbData];
+                        if (data.lpData == IntPtr.Zero && data.cbData != 0)
+                        {
+                            // cbData bytes are copied from lpData: with no data there the message fails.
+                            return IntPtr.Zero;
+                        }
+                        byte[] bytes = new byte[data.cbData];
                         if (bytes.Length > 0)
                         {
                             Marshal.Copy(data.lpData, bytes, 0, bytes.Length);

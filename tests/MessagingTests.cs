@@ -36,6 +36,14 @@ namespace PrineVik.Tests
                     Assert.Contains("received WM_PLAYER_COMMAND 0", output.ToString());
                 }
 
+                // A command or setting with a value other than 0 reaches Tormera too.
+                Assert.Equal(new IntPtr(1), TormeraAppNotifier.Instance.NotifyPlayerCommand(PlayerCommand.PlayerCommand_Pause));
+                Until(() => model.PlayerState.IsPaused);
+                Assert.Equal(new IntPtr(1), TormeraAppNotifier.Instance.NotifyChangeMinimizeBehavior(MinimizeBehavior.MinimizeBehavior_MinimizeInTaskBar));
+                Until(() => model.TormeraMinimizeBehavior == MinimizeBehavior.MinimizeBehavior_MinimizeInTaskBar);
+                Assert.Equal(new IntPtr(1), TormeraAppNotifier.Instance.NotifyChangeMinimizeBehavior(MinimizeBehavior.MinimizeBehavior_MinimizeInTray));
+                Until(() => model.TormeraMinimizeBehavior == MinimizeBehavior.MinimizeBehavior_MinimizeInTray);
+
                 CloseTormera();
                 Assert.Equal(IntPtr.Zero, TormeraMainWindow.Instance.GetHandle());
                 Assert.False(model.PlayerState.StopEnabled);
@@ -66,6 +74,15 @@ namespace PrineVik.Tests
                 Assert.Equal(IntPtr.Zero, SendToTray("WM_TORMERA_RUNNING_STATE", (int)TormeraAppState.AppState.AppState_NotRunning));
                 Assert.Equal(IntPtr.Zero, SendToTray("WM_TORMERA_NO_SUCH_COMMAND", 1));
                 Assert.Equal(TormeraAppState.AppState.AppState_Ready, TormeraAppState.Instance.TormeraRunningState);
+
+                // A first handler that is removed is no longer called.
+                var playerState = new TormeraPlayerState();
+                int calls = 0;
+                EventHandler handler = (sender, e) => calls++;
+                playerState.PlayerStateChanged += handler;
+                playerState.PlayerStateChanged -= handler;
+                playerState.PlayEnabled = true;
+                Assert.Equal(0, calls);
             }
             finally
             {

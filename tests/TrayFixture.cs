@@ -36,7 +36,7 @@ namespace PrineVik.Tests
                 run.DeleteValue("PrineVik", false);
             }
 
-            ui = new Thread(Program.Main);
+            ui = new Thread(Program.Main) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             Until(() => Program.mainForm != null && Program.mainForm.IsHandleCreated && UIDispatcher.Dispatcher != null);
@@ -45,10 +45,21 @@ namespace PrineVik.Tests
             Until(() => InternetStatus.Instance.NoInternetAvailable);
         }
 
+        /// <summary>
+        /// Closes the tray while a forced poll waits for its UI thread to merge the server's menu
+        /// items: the tray still ends.
+        /// </summary>
         public void Dispose()
         {
-            OnUi(Application.Exit);
-            ui.Join(20000);
+            File.WriteAllLines(Answers, new[] { "update=true||" });
+            InternetStatus.Instance.NoInternetAvailable = false;
+            Program.mainForm.BeginInvoke((Action)(() =>
+            {
+                DialogAPIDelayedInitializer.Instance.OnTormeraLicenseChanged();
+                Thread.Sleep(3000);
+                Application.Exit();
+            }));
+            Assert.True(ui.Join(20000), "the tray did not close");
         }
 
         public static void Until(Func<bool> condition, int milliseconds = 15000)
@@ -102,18 +113,19 @@ namespace PrineVik.Tests
         }
 
         /// <summary>
-        /// Sends a command to the tray's window as Tormera does: registered name in dwData, value in
-        /// cbData.
+        /// Sends a command to the tray's window as Tormera does: registered name in dwData, value as
+        /// an int that lpData points to.
         /// </summary>
         public static IntPtr SendToTray(string name, int value)
         {
             Win32Structures.COPYDATASTRUCT data;
             data.dwData = new IntPtr(User32.RegisterWindowMessage(name));
-            data.cbData = value;
-            data.lpData = IntPtr.Zero;
+            data.cbData = sizeof(int);
+            data.lpData = TormeraAppNotifier.IntPtrAlloc(value);
             IntPtr copy = TormeraAppNotifier.IntPtrAlloc(data);
             IntPtr result = User32.SendMessage(Program.mainForm.Handle, Win32Structures.WM_COPYDATA, IntPtr.Zero, copy);
             TormeraAppNotifier.IntPtrFree(copy);
+            TormeraAppNotifier.IntPtrFree(data.lpData);
             return result;
         }
 

@@ -104,7 +104,7 @@ namespace TormeraStandIn
                 {
                     name = "unknown " + data.dwData;
                 }
-                int value = data.cbData;
+                int value = data.lpData == IntPtr.Zero ? 0 : Marshal.ReadInt32(data.lpData);
                 Write("received " + name + " " + value);
                 m.Result = new IntPtr(1);
                 // Acts and reports after this message has returned: the tray may still be waiting.
@@ -200,12 +200,14 @@ namespace TormeraStandIn
 
             Win32Structures.COPYDATASTRUCT data;
             data.dwData = new IntPtr(User32.RegisterWindowMessage(name));
-            data.cbData = value;
-            data.lpData = IntPtr.Zero;
+            data.cbData = sizeof(int);
+            data.lpData = Marshal.AllocHGlobal(sizeof(int));
+            Marshal.WriteInt32(data.lpData, value);
             IntPtr copy = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Win32Structures.COPYDATASTRUCT)));
             Marshal.StructureToPtr(data, copy, false);
             IntPtr result = User32.SendMessage(tray, Win32Structures.WM_COPYDATA, Handle, copy);
             Marshal.FreeHGlobal(copy);
+            Marshal.FreeHGlobal(data.lpData);
             Write("sent " + name + " " + value + " -> " + result);
         }
 
