@@ -157,7 +157,6 @@ namespace BelsaTra.Utils
                         writer.Write(data.dwData.ToInt64());
                         writer.Write(data.cbData);
                         writer.Write(data.lpData != IntPtr.Zero);
-                        writer.Write(bytes.Length);
                         writer.Write(bytes);
                     }
                     else
@@ -337,7 +336,7 @@ namespace BelsaTra.Utils
             data.dwData = new IntPtr(reader.ReadInt64());
             data.cbData = reader.ReadInt32();
             bool hasData = reader.ReadBoolean();
-            byte[] bytes = reader.ReadBytes(reader.ReadInt32());
+            byte[] bytes = reader.ReadBytes(data.cbData);
             data.lpData = hasData ? Marshal.AllocHGlobal(Math.Max(bytes.Length, 1)) : IntPtr.Zero;
             if (bytes.Length > 0)
             {
