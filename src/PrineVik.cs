@@ -24,9 +24,6 @@ namespace PrineVik {
 	using System.Windows.Forms;
 
 	public class PrineVikUtils {
-		static PrineVikUtils() {
-		}
-
 		public static Process GetTormeraProcess() {
 			Process tormera = null;
 			Process[] processes = Process.GetProcessesByName("Tormera");
@@ -107,19 +104,19 @@ namespace PrineVik {
 		}
 
 		public static string GetProcessFilePath(int processId) {
-			IntPtr hModule = (IntPtr)Kernel32.OpenProcess((uint)(Kernel32.ProcessAccessFlags.QueryInformation | Kernel32.ProcessAccessFlags.VMRead), false, (uint)processId);
-			if(hModule != IntPtr.Zero) {
+			IntPtr hProcess = Kernel32.OpenProcess((uint)(Kernel32.ProcessAccessFlags.QueryInformation | Kernel32.ProcessAccessFlags.VMRead), false, (uint)processId);
+			if(hProcess != IntPtr.Zero) {
 				StringBuilder moduleName = new StringBuilder(1024);
 				uint moduleNameLength = (uint)moduleName.Capacity;
 
 				// The handle is closed on both branches. An empty string means no path, not an
 				// error.
-				if(Psapi.GetModuleFileNameEx(hModule, (IntPtr)0, moduleName, ref moduleNameLength) > 0) {
-					Kernel32.CloseHandle(hModule);
+				if(Psapi.GetModuleFileNameEx(hProcess, IntPtr.Zero, moduleName, ref moduleNameLength) > 0) {
+					Kernel32.CloseHandle(hProcess);
 					return moduleName.ToString();
 				}
 				else {
-					Kernel32.CloseHandle(hModule);
+					Kernel32.CloseHandle(hProcess);
 				}
 			}
 
@@ -139,7 +136,7 @@ namespace PrineVik {
 				}
 
 				bool retVal;
-				if(Kernel32.IsWow64Process((IntPtr)processHandle, out retVal)) {
+				if(Kernel32.IsWow64Process(processHandle, out retVal)) {
 					return retVal;
 				}
 				return false;
