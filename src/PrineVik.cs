@@ -567,14 +567,13 @@ namespace PrineVik {
 		}
 
 		string GetKernelHash() {
-			string pathTormeraKernel = null;
-			string mainModuleDir = PrineVikUtils.GetMainModuleFileName();
+			string mainModulePath = PrineVikUtils.GetMainModuleFileName();
 			// Without this executable's path the hash sent on initialization is an empty string.
-			if (String.IsNullOrEmpty(mainModuleDir)) {
+			if (String.IsNullOrEmpty(mainModulePath)) {
 				return "";
 			}
 
-			pathTormeraKernel = Path.Combine(Path.GetDirectoryName(mainModuleDir), "TormeraKernel.dll");
+			string pathTormeraKernel = Path.Combine(Path.GetDirectoryName(mainModulePath), "TormeraKernel.dll");
 			return GenUtils.GetFileHash(pathTormeraKernel);
 		}
 
