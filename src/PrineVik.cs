@@ -679,7 +679,7 @@ namespace PrineVik {
 					break;
 				}
 				case WM_COPYDATA: {
-					BelsaTra.Utils.Win32Structures.COPYDATASTRUCT cds = (BelsaTra.Utils.Win32Structures.COPYDATASTRUCT)System.Runtime.InteropServices.Marshal.PtrToStructure(message.LParam, typeof(BelsaTra.Utils.Win32Structures.COPYDATASTRUCT));
+					Win32Structures.COPYDATASTRUCT cds = (Win32Structures.COPYDATASTRUCT)Marshal.PtrToStructure(message.LParam, typeof(Win32Structures.COPYDATASTRUCT));
 					// dwData is cast through Int32 to uint to keep the bit pattern. Result 1
 					// reports a handled command. Unhandled ones go to default processing.
 					if (commandDispatcher.DispatchCommand((uint)(Int32)cds.dwData, cds.cbData, cds.lpData)) {

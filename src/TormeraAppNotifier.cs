@@ -192,7 +192,7 @@ namespace PrineVik
         /// </summary>
         public static IntPtr IntPtrAlloc<T>(T param)
         {
-            IntPtr retval = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf((object)param));
+            IntPtr retval = Marshal.AllocHGlobal(Marshal.SizeOf((object)param));
             Marshal.StructureToPtr(param, retval, false);
             return retval;
         }
@@ -202,7 +202,6 @@ namespace PrineVik
             // A zero pointer throws instead of being freed.
             if (IntPtr.Zero == preAllocated) throw (new Exception("Go Home"));
             Marshal.FreeHGlobal(preAllocated);
-            preAllocated = IntPtr.Zero;
         }
     }
 }
