@@ -266,7 +266,6 @@ namespace PrineVik
                                 PrineVikResourceManager.Instance.GetString("IDS_START_TORMERA"));
             MinimizeAvailable = (TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_Ready);
             CloseAvailable = (TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_Ready);
-            MinimizeAvailable = (TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_Ready);
             MinimizeBehaviorAvailable = (TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_Ready);
             raiseDataModelChangedEvent();
         }
