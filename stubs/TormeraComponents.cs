@@ -47,8 +47,6 @@ namespace TormeraComponents.TormeraServerAPI
 
     public static class TormeraServerBaseAPI
     {
-        private static ITormeraLogin login;
-
         /// <summary>
         /// Throws InvalidOperationException when the server cannot be reached.
         /// </summary>
@@ -58,7 +56,6 @@ namespace TormeraComponents.TormeraServerAPI
             {
                 throw new InvalidOperationException("server unreachable");
             }
-            TormeraServerBaseAPI.login = login;
         }
     }
 }
